@@ -154,6 +154,8 @@ namespace DPFP.Processing
 
         private void CheckInit()
         {
+            if (_mcContext == IntPtr.Zero || _fxContext == IntPtr.Zero)
+                Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_FAILURE, DPFPProcessingResources.DPFPErrorMessage_FailedInit);
         }
         #endregion
 
