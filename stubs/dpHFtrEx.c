@@ -6,7 +6,7 @@
  */
 #include <stdint.h>
 
-enum { FT_PRE_REG_FTR = 0, FT_REG_FTR = 1, FT_VER_FTR = 2 };
+enum { FT_PRE_REG_FTR = 0, FT_VER_FTR = 2 };
 enum { FT_GOOD_IMG = 0, FT_IMG_TOO_LIGHT = 1, FT_IMG_TOO_DARK = 2, FT_LOW_CONTRAST = 4 };
 enum { FT_GOOD_FTR = 0, FT_UNKNOWN_FTR_QUALITY = 3, FT_AREA_TOO_SMALL = 4 };
 
