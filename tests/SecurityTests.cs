@@ -133,7 +133,7 @@ public class SecurityTests
     [Fact]
     public void ErrorsCarryCodeAndResourceMessage()
     {
-        SDKException e = Fails(ErrorCodes.DP_INVALID_DEVICE, () =>
+        SDKException e = Fails(ErrorCodes.DP_INVALID_PARAMETER, () =>
         {
             CaptureFeedback feedback = CaptureFeedback.Unknown;
             Extract(Noise(1), DataPurpose.Unknown, ref feedback);

@@ -7,6 +7,5 @@ namespace DPFP.Error
         DP_INVALID_PARAMETER,
         DP_INVALID_FEATURESET,
         DP_NOT_ENOUGH_FEATURES,
-        DP_INVALID_DEVICE,
     }
 }

@@ -52,6 +52,9 @@ namespace DPFP.Processing
             _mcContext = new IntPtr(0);
             _fxContext = new IntPtr(0);
             _mcSettings = new MC_SETTINGS();
+            // The finalizer is registered again only once both contexts exist, so a failed
+            // constructor leaves nothing for it to close or terminate a second time.
+            GC.SuppressFinalize(this);
 
             // Each failure path below releases everything acquired so far, in reverse order,
             // before it throws.
@@ -101,6 +104,7 @@ namespace DPFP.Processing
 
             if (FX_createContext(ref _fxContext) != 0)
             {
+                FX_terminate();
                 MC_closeContext(_mcContext);
                 MC_terminate();
                 Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_NO_MEMORY, DPFPProcessingResources.DPFPErrorMessage_FailedContext);
@@ -134,6 +138,8 @@ namespace DPFP.Processing
                 FX_terminate();
                 Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_NO_MEMORY, DPFPProcessingResources.DPFPErrorMessage_FailedInit);
             }
+
+            GC.ReRegisterForFinalize(this);
 
             // Clear sets the needed count, so it must run after _Features and the settings exist.
             Clear();

@@ -51,6 +51,9 @@ namespace DPFP.Processing
         public FeatureExtraction()
         {
             _fxContext = new IntPtr(0);
+            // The finalizer is registered again only once the context exists, so a failed
+            // constructor leaves nothing for it to close or terminate a second time.
+            GC.SuppressFinalize(this);
 
             // The library is initialized before a context is created; if context creation fails,
             // FX_terminate undoes the init so the two calls stay balanced.
@@ -62,6 +65,7 @@ namespace DPFP.Processing
                 FX_terminate();
                 Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_NO_MEMORY, DPFPProcessingResources.DPFPErrorMessage_FailedContext);
             }
+            GC.ReRegisterForFinalize(this);
             return;
         }
 
@@ -204,7 +208,7 @@ namespace DPFP.Processing
                     break;
 
                 case DataPurpose.Unknown:
-                    Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_INVALID_DEVICE, DPFPProcessingResources.DPFPErrorMessage_BadFeatureSetPurpose);
+                    Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_INVALID_PARAMETER, DPFPProcessingResources.DPFPErrorMessage_BadFeatureSetPurpose);
                     break;
             }
 
