@@ -1,5 +1,5 @@
 /*
- * Stand-in for the native feature extractor dpHFtrEx.dll (also loaded as DPHFtrEx.dll).
+ * Stand-in for the native feature extractor dpHFtrEx.dll.
  * It is not a fingerprint engine: it judges an image of 8-bit grey pixels by their mean and
  * spread, and its features are the means of equal runs of pixels. Only the functions that the
  * library's DllImports declare are here; each returns 0 for success.

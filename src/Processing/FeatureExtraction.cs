@@ -84,10 +84,10 @@ namespace DPFP.Processing
         #endregion
 
         #region P/Invoke functions
-        [DllImport("DPHFtrEx.dll", CharSet = CharSet.Auto, EntryPoint = "FX_init")]
+        [DllImport("dpHFtrEx.dll", CharSet = CharSet.Auto, EntryPoint = "FX_init")]
         internal static extern int FX_init();
 
-        [DllImport("DPHFtrEx.dll", CharSet = CharSet.Auto, EntryPoint = "FX_terminate")]
+        [DllImport("dpHFtrEx.dll", CharSet = CharSet.Auto, EntryPoint = "FX_terminate")]
         internal static extern int FX_terminate();
 
         [DllImport("dpHFtrEx.dll", CharSet = CharSet.Auto, EntryPoint = "FX_createContext")]
