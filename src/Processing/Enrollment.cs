@@ -197,11 +197,11 @@ namespace DPFP.Processing
 
         [DllImport("dpHMatch.dll", CharSet = CharSet.Auto, EntryPoint = "MC_createContext")]
         static extern int MC_createContext(
-            ref IntPtr fxContext);
+            ref IntPtr mcContext);
 
         [DllImport("dpHMatch.dll", CharSet = CharSet.Auto, EntryPoint = "MC_closeContext")]
         static extern int MC_closeContext(
-            IntPtr fxContext);
+            IntPtr mcContext);
 
         /// <summary>
         /// Gets recommended and minimum template sizes.
