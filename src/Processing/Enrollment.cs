@@ -70,14 +70,14 @@ namespace DPFP.Processing
             int ret = 0;
             try
             {
-                // Query info about _template
-                ret = MC_getFeaturesLen(DPFP.Processing.FT_FTR_TYPE.FT_REG_FTR,					// _template type
+                // Query info about template
+                ret = MC_getFeaturesLen(DPFP.Processing.FT_FTR_TYPE.FT_REG_FTR,					// template type
                                                                 0,										// Default algorithm
                                                                 ref _recommendedTemplateSize,			// Recommended size
                                                                 ref _minimumTemplateSize);				// Minimum size
                 // The two return codes are OR-ed together, so a single nonzero check catches a
                 // failure in either call.
-                ret |= MC_getSettings(_mcSettings);						// Query enrollment settings (number of enrollment _features)
+                ret |= MC_getSettings(_mcSettings);						// Query enrollment settings (number of enrollment features)
                 _Template = new Template();
             }
             catch (Exception exp)
@@ -208,14 +208,14 @@ namespace DPFP.Processing
         /// </summary>
         [DllImport("dpHMatch.dll", CharSet = CharSet.Auto)]
         static extern int MC_getFeaturesLen(
-            FT_FTR_TYPE _templateType,
+            FT_FTR_TYPE templateType,
             Int32 algorithm,
             ref int recommendedTemplateSize,
             ref int minimumTemplateSize);
 
         /// <summary>
-        /// Generates _template from number of 
-        /// registrative _features.
+        /// Generates template from number of 
+        /// registrative features.
         /// </summary>
         [DllImport("dpHMatch.dll", CharSet = CharSet.Auto)]
         static extern int MC_generateRegFeatures(
@@ -230,7 +230,7 @@ namespace DPFP.Processing
             ref bool templateCreated);
 
         /// <summary>
-        /// Query enrollment settings (number of enrollment _features).
+        /// Query enrollment settings (number of enrollment features).
         /// </summary>
         [DllImport("dpHMatch.dll", CharSet = CharSet.Auto)]
         static extern int MC_getSettings(
@@ -248,10 +248,10 @@ namespace DPFP.Processing
 
             // First, it should find out the maxFeatures 
             // parameter for generating of templates.
-            // maxFeatures - will have the highest size of _features
+            // maxFeatures - will have the highest size of features
             for (int i = 0; i < _Features.Length; i++)
             {
-                // If one of created _features is of wrong size, raise error and exit
+                // If one of created features is of wrong size, raise error and exit
                 if (_Features[i].Size < _minimumFeatureSetSize)
                 {
                     Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_INVALID_FEATURESET, DPFPProcessingResources.DPFPErrorMessage_InvalidFeatureSetSize);
@@ -262,7 +262,7 @@ namespace DPFP.Processing
             }
 
             // Allocate memory both for keeping created template 
-            // and for array of _features pointers
+            // and for array of features pointers
             IntPtr pTemplateMem = Marshal.AllocHGlobal(_recommendedTemplateSize);
             // The block layout is a table of N pointers followed by N slots, each maxFeatures
             // wide. For example, with 4 sets, a 400-byte maximum and 8-byte pointers, the block is
@@ -271,17 +271,17 @@ namespace DPFP.Processing
 
             try
             {
-                // Copy to allocated memory space of array of pointers to _features and 
-                // _features themselves
+                // Copy to allocated memory space of array of pointers to features and 
+                // features themselves
                 for (int i = 0; i < _Features.Length; i++)
                 {
-                    // Calculate pointer to _features data
+                    // Calculate pointer to features data
                     IntPtr featurePt = new IntPtr((long)pPreRegFeaturesMem + (_Features.Length * IntPtr.Size) + (i * maxFeatures));
 
-                    // Copy pointer to _features data into pointer array
+                    // Copy pointer to features data into pointer array
                     Marshal.WriteIntPtr(pPreRegFeaturesMem, IntPtr.Size * i, featurePt);
 
-                    // Copy _features data
+                    // Copy features data
                     Marshal.Copy(_Features[i].Bytes, 0, featurePt, _Features[i].Size);
                 }
 
@@ -359,18 +359,18 @@ namespace DPFP.Processing
             if (FeaturesNeeded == 0)
                 return; // Enrollment is already completed
 
-            FeatureSet _features = new FeatureSet();
-            _features.DeSerialize(FeatureSet.Bytes);
+            FeatureSet features = new FeatureSet();
+            features.DeSerialize(FeatureSet.Bytes);
             // Slots fill in order: with 4 needed in total and 4 left, this writes index 0; with 1
             // left, it writes index 3. The set is deserialized into a new object so later changes
             // to the caller's set do not affect it.
-            _Features[_mcSettings.numPreRegFeatures - _FeaturesNeeded] = _features;
+            _Features[_mcSettings.numPreRegFeatures - _FeaturesNeeded] = features;
             _FeaturesNeeded--;
 
             // A failure in GenerateTemplate throws out of AddFeatures with the needed count
             // already at 0, so Clear must be called before retrying.
             if (FeaturesNeeded == 0)
-                // Generate _template if enough _features are extracted
+                // Generate template if enough features are extracted
                 GenerateTemplate();
             else
                 _TemplateStatus = Status.Insufficient;

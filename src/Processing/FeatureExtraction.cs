@@ -192,7 +192,7 @@ namespace DPFP.Processing
             if (Sample == null || Sample.Bytes == null || Sample.Size == 0)
                 Error.ExceptionFactory.Throw(Error.ErrorCodes.DP_INVALID_PARAMETER, Error.ErrorCodes.DP_INVALID_PARAMETER.ToString());
 
-            // Determine type of _features we're creating
+            // Determine type of features we're creating
             FT_FTR_TYPE ftrType = FT_FTR_TYPE.FT_VER_FTR;
 
             // Enrollment uses pre-registration features, which Enrollment later combines into a
@@ -212,7 +212,7 @@ namespace DPFP.Processing
                     break;
             }
 
-            // Get length for _features we're creating
+            // Get length for features we're creating
             int recommended = 0;
             int minimum = 0;
             // Only the recommended size is used for the output buffer; the minimum is ignored
