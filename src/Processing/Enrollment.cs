@@ -49,8 +49,8 @@ namespace DPFP.Processing
         /// </summary>
         public Enrollment()
         {
-            _mcContext = new IntPtr(0);
-            _fxContext = new IntPtr(0);
+            _mcContext = IntPtr.Zero;
+            _fxContext = IntPtr.Zero;
             _mcSettings = new MC_SETTINGS();
             // The finalizer is registered again only once both contexts exist, so a failed
             // constructor leaves nothing for it to close or terminate a second time.

@@ -50,7 +50,7 @@ namespace DPFP.Processing
         /// </summary>
         public FeatureExtraction()
         {
-            _fxContext = new IntPtr(0);
+            _fxContext = IntPtr.Zero;
             // The finalizer is registered again only once the context exists, so a failed
             // constructor leaves nothing for it to close or terminate a second time.
             GC.SuppressFinalize(this);
